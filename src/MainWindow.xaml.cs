@@ -18,8 +18,8 @@ namespace Update
     public partial class MainWindow : Window
     {
         WebClient downloadFile = new WebClient();
-        Uri VersionTxt = new Uri("http://updates.example/StreamParty/version.txt");
-        Uri FileUpdated = new Uri("http://updates.example/StreamParty/StreamParty.rar");
+        Uri VersionTxt = new Uri(System.Configuration.ConfigurationManager.AppSettings["UpdateServer"] + "version.txt");
+        Uri FileUpdated = new Uri(System.Configuration.ConfigurationManager.AppSettings["UpdateServer"] + "StreamParty.rar");
         Boolean Downloaded = false;
         string FileStreamParty = Environment.CurrentDirectory + "\\StreamParty.exe";
         string PackageStreamParty = Environment.CurrentDirectory + "\\StreamParty.rar";
