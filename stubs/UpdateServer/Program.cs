@@ -55,6 +55,7 @@ static void Header(BinaryWriter writer, byte type, ushort flags, byte[] fields)
     field.Write(flags);
     field.Write((ushort)(7 + fields.Length));
     field.Write(fields);
-    writer.Write((ushort)Crc32.HashToUInt32(header.ToArray()));
-    writer.Write(header.ToArray());
+    byte[] bytes = header.ToArray();
+    writer.Write((ushort)Crc32.HashToUInt32(bytes));
+    writer.Write(bytes);
 }
