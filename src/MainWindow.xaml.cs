@@ -96,6 +96,12 @@ namespace Update
 
         void DownloadFile(object sender, System.ComponentModel.AsyncCompletedEventArgs e)
         {
+            if (e.Cancelled || e.Error != null)
+            {
+                ProgressCkeckUpdate.IsIndeterminate = false;
+                DownloadText.Text = "Error downloading update";
+                return;
+            }
             ProgressCkeckUpdate.IsIndeterminate = true;
             ProgressCkeckUpdate.Value = 0;
             ProgressCkeckUpdate.Style = (Style)FindResource("MaterialDesignCircularProgressBar");
