@@ -121,7 +121,11 @@ namespace Update
             {
                 installNewFiles();
             }
-            catch (Exception){}
+            catch (Exception)
+            {
+                ProgressCkeckUpdate.IsIndeterminate = false;
+                DownloadText.Text = "Error installing update";
+            }
 
         }
 
