@@ -113,6 +113,7 @@ namespace Update
                 foreach (Process proc in processes)
                 {
                     proc.Kill();
+                    proc.WaitForExit();
                 }
             }
             catch (Exception){}
